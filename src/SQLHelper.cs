@@ -225,23 +225,18 @@ namespace LiuYanban
                 sqlCom.CommandType = ct;                       // 设置命令类型  
 
                 /*设置SqlDataReader对象关闭的同时，数据库连接对象也会关闭！关键是CommandBehavior.CloseConnection这一个命令！！表示关闭的同时数据库连接也关闭*/
-                using (sdr = sqlCom.ExecuteReader(CommandBehavior.CloseConnection))
-                {
-                    // 之前版本使用的是  sdr = sqlCom.ExecuteReader();  但是现在发现它不能关闭自己本身创建的Connection数据库连接，只能关闭创建它的那个SqlDataReader，其他的要去手工关闭，很麻烦！所以需要使用CommandBehavior.CloseConnection这个枚举关闭Connection！
-                }
+                // 之前版本使用的是  sdr = sqlCom.ExecuteReader();  但是现在发现它不能关闭自己本身创建的Connection数据库连接，只能关闭创建它的那个SqlDataReader，其他的要去手工关闭，很麻烦！所以需要使用CommandBehavior.CloseConnection这个枚举关闭Connection！
+                sdr = sqlCom.ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch (Exception e)
             {
-                throw e;                                       // 如果连接数据库时发生错误，则返回该错误的详细信息
-            }
-            finally
-            {
+                // On success the reader stays open and closing it closes the connection.
                 if (sqlConn.State == ConnectionState.Open)
                 {
                     sqlConn.Close();                              // 确保数据库连接一定关闭
                 }
+                throw e;                                       // 如果连接数据库时发生错误，则返回该错误的详细信息
             }
-            // The reader returned here has already been closed by the using block above.
             return sdr;                                          // 返回一个SqlDataReader结果集
         }
 
@@ -266,24 +261,19 @@ namespace LiuYanban
                 sqlCom.Parameters.AddRange(sqlPara);           // 将参数集合加入数据库命令  
 
                 /*设置SqlDataReader对象关闭的同时，数据库连接对象也会关闭！关键是CommandBehavior.CloseConnection这一个命令！！表示关闭的同时数据库连接也关闭*/
-                using (sdr = sqlCom.ExecuteReader(CommandBehavior.CloseConnection))
-                {
-                    // 之前版本使用的是  sdr = sqlCom.ExecuteReader();  但是现在发现它不能关闭自己本身创建的Connection数据库连接，只能关闭创建它的那个SqlDataReader，其他的要去手工关闭，很麻烦！所以需要使用CommandBehavior.CloseConnection这个枚举关闭Connection！
-                }
+                // 之前版本使用的是  sdr = sqlCom.ExecuteReader();  但是现在发现它不能关闭自己本身创建的Connection数据库连接，只能关闭创建它的那个SqlDataReader，其他的要去手工关闭，很麻烦！所以需要使用CommandBehavior.CloseConnection这个枚举关闭Connection！
+                sdr = sqlCom.ExecuteReader(CommandBehavior.CloseConnection);
                 sqlCom.Parameters.Clear();                     // 清除参数集合 
             }
             catch (Exception e)
             {
-                throw e;                                       // 如果连接数据库时发生错误，则返回该错误的详细信息
-            }
-            finally
-            {
+                // On success the reader stays open and closing it closes the connection.
                 if (sqlConn.State == ConnectionState.Open)
                 {
                     sqlConn.Close();                              // 确保数据库连接一定关闭
                 }
+                throw e;                                       // 如果连接数据库时发生错误，则返回该错误的详细信息
             }
-            // As in the other overload, the reader is closed before it is returned.
             return sdr;                                          // 返回一个SqlDataReader结果集
         }
 

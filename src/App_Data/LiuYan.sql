@@ -1,0 +1,9 @@
+CREATE TABLE [dbo].[LiuYan] (
+    [Id] INTEGER IDENTITY(1,1) PRIMARY KEY,
+    [Title] NVARCHAR(100) NULL,
+    [Message] NVARCHAR(4000) NULL,
+    [NickName] NVARCHAR(50) NULL,
+    [IsAnonymous] BIT NOT NULL,
+    [IPAddress] NVARCHAR(50) NULL,
+    [PostDate] DATETIME NOT NULL DEFAULT (GETDATE())
+);

@@ -1,0 +1,75 @@
+using System;
+using System.Data;
+using System.Linq;
+using System.Data.SqlClient;
+using LiuYanban;
+using Xunit;
+
+// SQLHelper against the SQL Server stand-in that test.sh starts on 127.0.0.1:1433.
+public class SQLHelperTests
+{
+    const string Insert = @" insert into  [LiuYanbanDB].[dbo].[LiuYan]([Title],[Message],[NickName],[IsAnonymous],[IPAddress]) values(@Title,@Message,@NickName,@IsAnonymous,@IPAddress)";
+
+    static string InsertPost(SQLHelper sh)
+    {
+        string title = Guid.NewGuid().ToString();
+        int count = sh.ExecuteNonQuery(Insert, new[] {
+            new SqlParameter("@Title", title),
+            new SqlParameter("@Message", "你好"),
+            new SqlParameter("@NickName", "Lin"),
+            new SqlParameter("@IsAnonymous", true),
+            new SqlParameter("@IPAddress", "127.0.0.1")
+        }, CommandType.Text);
+        Assert.Equal(1, count);
+        return title;
+    }
+
+    [Fact]
+    public void ExecuteNonQueryInsertsOneRowThatExecuteScalarCounts()
+    {
+        var sh = new SQLHelper();
+        string title = InsertPost(sh);
+        object count = sh.ExecuteScalar("select count(*) from [LiuYanbanDB].[dbo].[LiuYan] where Title = @Title",
+            new[] { new SqlParameter("@Title", title) }, CommandType.Text);
+        Assert.Equal(1, count);
+    }
+
+    [Fact]
+    public void ExecuteQueryGivesTheTableWithItsColumnsAndRows()
+    {
+        var sh = new SQLHelper();
+        string title = InsertPost(sh);
+        DataTable dt = sh.ExecuteQuery("select * FROM [LiuYanbanDB].[dbo].[LiuYan] order by PostDate desc", CommandType.Text);
+        DataRow row = dt.Rows.Cast<DataRow>().Single(r => (string)r["Title"] == title);
+        Assert.Equal(new[] { "Id", "Title", "Message", "NickName", "IsAnonymous", "IPAddress", "PostDate" },
+            dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+        Assert.Equal("你好", row["Message"]);
+        Assert.Equal(true, row["IsAnonymous"]);
+        Assert.InRange((DateTime)row["PostDate"], DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
+    }
+
+    [Fact]
+    public void ExecuteReaderGivesAnOpenReaderWhoseCloseFreesTheHelper()
+    {
+        var sh = new SQLHelper();
+        string title = InsertPost(sh);
+        SqlDataReader reader = sh.ExecuteReader("select NickName from [LiuYanbanDB].[dbo].[LiuYan] where Title = @Title",
+            new[] { new SqlParameter("@Title", title) }, CommandType.Text);
+        Assert.True(reader.Read());
+        Assert.Equal("Lin", reader.GetString(0));
+        reader.Close();
+        Assert.True((int)sh.ExecuteScalar("select count(*) from [LiuYanbanDB].[dbo].[LiuYan]", CommandType.Text) > 0);
+    }
+
+    [Fact]
+    public void BadStatementRaisesSqlExceptionAndTheNextCallStillWorks()
+    {
+        var sh = new SQLHelper();
+        Assert.Throws<SqlException>(() => sh.ExecuteReader("select * from [LiuYanbanDB].[dbo].[NoSuchTable]", CommandType.Text));
+        // A SqlParameter whose Value is null is not supplied at all, as a missing form field would be.
+        Assert.Throws<SqlException>(() => sh.ExecuteNonQuery(Insert, new[] {
+            new SqlParameter("@Title", "t"), new SqlParameter("@Message", "m"), new SqlParameter("@NickName", (object)null),
+            new SqlParameter("@IsAnonymous", false), new SqlParameter("@IPAddress", "127.0.0.1") }, CommandType.Text));
+        Assert.NotNull(sh.ExecuteQuery("select * FROM [LiuYanbanDB].[dbo].[LiuYan]", CommandType.Text));
+    }
+}
