@@ -32,7 +32,7 @@ namespace NVelocity
     public class Template
     {
         static readonly Regex Token = new Regex(
-            @"#foreach\s*\(\s*\$(\w+)\s+in\s+\$([\w.]+)\s*\)|#if\s*\(\s*\$([\w.]+)\s*\)|#else|#end|\$!?([A-Za-z]\w*(?:\.[A-Za-z]\w*)*)");
+            @"#foreach\s*\(\s*\$(\w+)\s+in\s+\$([\w.]+)\s*\)|#if\s*\(\s*\$([\w.]+)\s*\)|#else|#end|\$([A-Za-z]\w*(?:\.[A-Za-z]\w*)*)");
 
         // A node is plain text (Text), a reference (Path), #if (Path, Body, Else) or #foreach (Name, Path, Body).
         class Node
@@ -105,9 +105,8 @@ namespace NVelocity
                 }
                 else if (node.Body == null)
                 {
-                    // An unresolved reference is written as it stands, and $!name as nothing.
-                    object value = Resolve(node.Path, context);
-                    writer.Write(value ?? (node.Text.StartsWith("$!") ? "" : node.Text));
+                    // An unresolved reference is written as it stands.
+                    writer.Write(Resolve(node.Path, context) ?? node.Text);
                 }
                 else if (node.IsIf)
                 {

@@ -50,7 +50,6 @@ static class Program
                     {
                         case 0x12: PreLogin(w); break;
                         case 0x10: Login(w, payload); break;
-                        case 0x06: Done(w, 0xFD, 0x20, 0, 0); break;   // attention: acknowledged
                         case 0x01:
                         case 0x03:
                             try
