@@ -10,17 +10,22 @@ public class SQLHelperTests
 {
     const string Insert = @" insert into  [LiuYanbanDB].[dbo].[LiuYan]([Title],[Message],[NickName],[IsAnonymous],[IPAddress]) values(@Title,@Message,@NickName,@IsAnonymous,@IPAddress)";
 
+    // The parameters MessageNew passes for a post.
+    static SqlParameter[] Post(string title, string nickName)
+    {
+        return new[] {
+            new SqlParameter("@Title", title),
+            new SqlParameter("@Message", "你好"),
+            new SqlParameter("@NickName", (object)nickName),
+            new SqlParameter("@IsAnonymous", true),
+            new SqlParameter("@IPAddress", "127.0.0.1")
+        };
+    }
+
     static string InsertPost(SQLHelper sh)
     {
         string title = Guid.NewGuid().ToString();
-        int count = sh.ExecuteNonQuery(Insert, new[] {
-            new SqlParameter("@Title", title),
-            new SqlParameter("@Message", "你好"),
-            new SqlParameter("@NickName", "Lin"),
-            new SqlParameter("@IsAnonymous", true),
-            new SqlParameter("@IPAddress", "127.0.0.1")
-        }, CommandType.Text);
-        Assert.Equal(1, count);
+        Assert.Equal(1, sh.ExecuteNonQuery(Insert, Post(title, "Lin"), CommandType.Text));
         return title;
     }
 
@@ -67,9 +72,7 @@ public class SQLHelperTests
         var sh = new SQLHelper();
         Assert.Throws<SqlException>(() => sh.ExecuteReader("select * from [LiuYanbanDB].[dbo].[NoSuchTable]", CommandType.Text));
         // A SqlParameter whose Value is null is not supplied at all, as a missing form field would be.
-        Assert.Throws<SqlException>(() => sh.ExecuteNonQuery(Insert, new[] {
-            new SqlParameter("@Title", "t"), new SqlParameter("@Message", "m"), new SqlParameter("@NickName", (object)null),
-            new SqlParameter("@IsAnonymous", false), new SqlParameter("@IPAddress", "127.0.0.1") }, CommandType.Text));
+        Assert.Throws<SqlException>(() => sh.ExecuteNonQuery(Insert, Post("t", null), CommandType.Text));
         Assert.NotNull(sh.ExecuteQuery("select * FROM [LiuYanbanDB].[dbo].[LiuYan]", CommandType.Text));
     }
 }
