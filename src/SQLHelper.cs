@@ -76,7 +76,7 @@ namespace LiuYanban
             {
                 // Runs on success and on failure, so the shared connection is left closed after
                 // every call.
-                if (sqlConn.State == ConnectionState.Open)
+                if (sqlConn != null && sqlConn.State == ConnectionState.Open)
                 {
                     sqlConn.Close();                              // 确保数据库连接一定关闭
                 }
@@ -111,11 +111,12 @@ namespace LiuYanban
             }
             catch (Exception e)
             {
+                sqlCom?.Parameters.Clear();                    // 出错时也清除参数集合，参数可以再用
                 throw e;                                       // 如果连接数据库时发生错误，则返回该错误的详细信息
             }
             finally
             {
-                if (sqlConn.State == ConnectionState.Open)
+                if (sqlConn != null && sqlConn.State == ConnectionState.Open)
                 {
                     sqlConn.Close();                              // 确保数据库连接一定关闭
                 }
@@ -155,7 +156,7 @@ namespace LiuYanban
             }
             finally
             {
-                if (sqlConn.State == ConnectionState.Open)
+                if (sqlConn != null && sqlConn.State == ConnectionState.Open)
                 {
                     sqlConn.Close();                              // 确保数据库连接一定关闭
                 }
@@ -185,16 +186,17 @@ namespace LiuYanban
                 sqlCom.Parameters.AddRange(sqlPara);           // 将参数集合加入数据库命令  
                 result = sqlCom.ExecuteScalar();               // 接收第一列的第一行的结果集
                 // Same reason as the other Parameters.Clear calls: it frees the parameters for
-                // reuse. On an exception this line is skipped.
+                // reuse. On an exception the catch below clears them.
                 sqlCom.Parameters.Clear();                     // 清除参数集合
             }
             catch (Exception e)
             {
+                sqlCom?.Parameters.Clear();                    // 出错时也清除参数集合，参数可以再用
                 throw e;                                       // 如果连接数据库时发生错误，则返回该错误的详细信息
             }
             finally
             {
-                if (sqlConn.State == ConnectionState.Open)
+                if (sqlConn != null && sqlConn.State == ConnectionState.Open)
                 {
                     sqlConn.Close();                              // 确保数据库连接一定关闭
                 }
@@ -231,7 +233,7 @@ namespace LiuYanban
             catch (Exception e)
             {
                 // On success the reader stays open and closing it closes the connection.
-                if (sqlConn.State == ConnectionState.Open)
+                if (sqlConn != null && sqlConn.State == ConnectionState.Open)
                 {
                     sqlConn.Close();                              // 确保数据库连接一定关闭
                 }
@@ -267,8 +269,9 @@ namespace LiuYanban
             }
             catch (Exception e)
             {
+                sqlCom?.Parameters.Clear();                    // 出错时也清除参数集合，参数可以再用
                 // On success the reader stays open and closing it closes the connection.
-                if (sqlConn.State == ConnectionState.Open)
+                if (sqlConn != null && sqlConn.State == ConnectionState.Open)
                 {
                     sqlConn.Close();                              // 确保数据库连接一定关闭
                 }
@@ -314,7 +317,7 @@ namespace LiuYanban
             }
             finally
             {
-                if (sqlConn.State == ConnectionState.Open)
+                if (sqlConn != null && sqlConn.State == ConnectionState.Open)
                 {
                     sqlConn.Close();                              // 确保数据库连接一定关闭
                 }
@@ -352,11 +355,12 @@ namespace LiuYanban
             }
             catch (Exception e)
             {
+                sqlCom?.Parameters.Clear();                    // 出错时也清除参数集合，参数可以再用
                 throw e;                                       // 如果连接数据库时发生错误，则返回该错误的详细信息
             }
             finally
             {
-                if (sqlConn.State == ConnectionState.Open)
+                if (sqlConn != null && sqlConn.State == ConnectionState.Open)
                 {
                     sqlConn.Close();                              // 确保数据库连接一定关闭
                 }

@@ -54,7 +54,7 @@ public class SQLHelperTests
     }
 
     [Fact]
-    public void ExecuteReaderGivesAnOpenReaderWhoseCloseFreesTheHelper()
+    public void ExecuteReaderGivesOpenReadersWhoseCloseFreesTheHelper()
     {
         var sh = new SQLHelper();
         string title = InsertPost(sh);
@@ -63,7 +63,11 @@ public class SQLHelperTests
         Assert.True(reader.Read());
         Assert.Equal("Lin", reader.GetString(0));
         reader.Close();
-        Assert.True((int)sh.ExecuteScalar("select count(*) from [LiuYanbanDB].[dbo].[LiuYan]", CommandType.Text) > 0);
+        using (SqlDataReader all = sh.ExecuteReader("select count(*) from [LiuYanbanDB].[dbo].[LiuYan]", CommandType.Text))
+        {
+            Assert.True(all.Read());
+            Assert.True(all.GetInt32(0) > 0);
+        }
     }
 
     [Fact]
