@@ -35,8 +35,8 @@ namespace LiuYanban
             // The connection string named "connString" must exist in configuration, otherwise this
             // line throws a NullReferenceException.
             string connectionString = ConfigurationManager.ConnectionStrings["connString"].ConnectionString;
-            // The connection is created and opened once. Later calls reopen it, because each
-            // Execute method closes it in its finally block.
+            // The connection is created and opened once. Later calls reopen it, because the other
+            // Execute methods close it in their finally blocks and ExecuteReader's reader closes it.
             if (sqlConn == null)
             {
                 sqlConn = new SqlConnection(connectionString);
