@@ -25,8 +25,7 @@ namespace LiuYanban
             NVelocity.Template template = velocity.GetTemplate(TemplateName);
             StringWriter sw = new StringWriter();
             template.Merge(VelocityContext, sw);
-            string Html = sw.GetStringBuilder().ToString();
-            return Html;
+            return sw.GetStringBuilder().ToString();
         }
     }
 

@@ -45,8 +45,7 @@ namespace LiuYanban
                 new SqlParameter("@IsAnonymous",isanonymous),
                 new SqlParameter("@IPAddress",ipaddress)
             };
-                int i = 0;
-                i = sh.ExecuteNonQuery(sql, spl, System.Data.CommandType.Text);
+                int i = sh.ExecuteNonQuery(sql, spl, System.Data.CommandType.Text);
                 // The insert affects exactly one row on success. Any other count is reported as a
                 // failure.
                 if (i == 1)

@@ -18,7 +18,7 @@ namespace LiuYanban
             context.Response.ContentType = "text/html";
             SQLHelper sh = new SQLHelper();
             string sql = @" select * FROM [LiuYanbanDB].[dbo].[LiuYan] order by PostDate desc";
-            System.Data.DataTable dt = sh.ExecuteQuery(sql, CommandType.Text);
+            DataTable dt = sh.ExecuteQuery(sql, CommandType.Text);
             // Text is encoded here because the template writes values out as they are. Encoding
             // must happen before rendering.
             HtmlEncodeTextColumns(dt);
